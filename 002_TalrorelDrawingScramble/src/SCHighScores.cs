@@ -229,14 +229,12 @@ namespace Talrorel.Drawing.Scramble
 			SCScore[] arr = ListAllScores(rows, cols);
 			if (arr.Length == 0)
 				return arr;
-			// This relies on SCScore ordering worst first, which is why the last num entries are
-			// taken and reversed so the best is first.
+			// SCScore sorts best first, so the first num entries are the best ones, best first.
 			Array.Sort(arr);
 			if (arr.Length <= num)
 				return arr;
 			SCScore[] top = new SCScore[num];
-			Array.Copy(arr, arr.Length - num, top, 0, num);
-			Array.Reverse(top);
+			Array.Copy(arr, 0, top, 0, num);
 			return top;
 		}
 

@@ -308,6 +308,39 @@ namespace Talrorel.Drawing.Scramble
 		}
 
 		/// <summary>
+		/// Write each of the pieces to a new fragment file from <c>NextFilename</c>, as JPEG, and
+		/// set <c>Names</c> to those files. On failure the files already written are removed.
+		/// </summary>
+		public void SaveFragments() {
+			string[,] names = new string[data.rows, data.cols];
+			int cidx = -1;
+			int x = 0, y = 0;
+			Stream f;
+
+			try {
+				for (y = 0; y < data.rows; y++)
+					for (x = 0; x < data.cols; x++) {
+						f = NextFilename(data.filedir, data.fileprefix, data.filesuffix,
+							ref cidx, out names[y, x]);
+						if (f == null)
+							throw new System.ApplicationException(
+								"Cannot create a fragment file in " + data.filedir);
+						try {
+							pieces[y, x].Save(f, System.Drawing.Imaging.ImageFormat.Jpeg);
+						}
+						finally {
+							f.Close();
+						}
+					}
+			}
+			catch(Exception) {
+				RemoveFiles(names, x, y);
+				throw;
+			}
+			Names = names;
+		}
+
+		/// <summary>
 		/// The <c>SCImageData</c> structure corresponding to the image.
 		/// </summary>
 		/// <remarks>

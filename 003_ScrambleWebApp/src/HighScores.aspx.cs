@@ -243,6 +243,7 @@ namespace ScrambleWebApp
 				score.date    = DateTime.Now;
 
 				this.sc.UpdateScore( score );
+				this.Session[ "sc_name" ] = score.name;
 				
 				/* Reload the scores, redisplay the high scores table */
 				this.GatherScores();

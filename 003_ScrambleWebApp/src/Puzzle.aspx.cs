@@ -196,6 +196,7 @@ namespace ScrambleWebApp
 			this.Session[ "sc_picture" ]  = pz.Image.Image.Name;
 			this.Session[ "sc_moves" ]    = pz.Moves;
 			this.Session[ "sc_showpic" ]  = pz.Image.Image.FileName;
+			this.Session.Remove( "sc_name" );
 			this.Response.Redirect( "HighScores.aspx" );
 		}
 

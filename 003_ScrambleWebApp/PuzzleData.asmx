@@ -1,0 +1,1 @@
+<%@ WebService Language="c#" Codebehind="PuzzleData.asmx.cs" Class="ScrambleWebApp.PuzzleData" %>

@@ -1,0 +1,1 @@
+<%@ Page language="c#" Codebehind="ShowThumbnail.aspx.cs" AutoEventWireup="false" Inherits="ScrambleWebApp.ShowThumbnail" ContentType="image/jpeg" %>
