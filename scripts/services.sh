@@ -22,7 +22,11 @@ wait_port() {
 # db_setup DATABASE USER PASSWORD [fresh]: starts MariaDB, creates the database and its user and
 # loads the schema; with "fresh", drops the database first.
 db_setup() {
-	service mariadb start >/dev/null
+	mkdir -p "$RUN"
+	if ! service mariadb status >/dev/null 2>&1; then
+		service mariadb start >/dev/null
+		touch "$RUN/mariadb.started"
+	fi
 	if [ "${4:-}" = fresh ]; then
 		mariadb -e "DROP DATABASE IF EXISTS \`$1\`"
 	fi
@@ -56,11 +60,15 @@ web_start() {
 	wait_port "$3" && wait_port "$2"
 }
 
-# stop_all: stops what standin_start and web_start started
+# stop_all: stops what db_setup, standin_start and web_start started
 stop_all() {
 	for f in "$RUN"/*.pid; do
 		[ -e "$f" ] && kill "$(cat "$f")" 2>/dev/null
 		rm -f "$f"
 	done
+	if [ -e "$RUN/mariadb.started" ]; then
+		rm -f "$RUN/mariadb.started"
+		service mariadb stop >/dev/null
+	fi
 	return 0
 }

@@ -72,11 +72,9 @@ class Session
 					Done(0xFD, 0x20, 0, 0, true);
 			}
 		}
-		catch (IOException) {
-		}
-		catch (SocketException) {
-		}
-		catch (ObjectDisposedException) {
+		catch (Exception e) {
+			// A client that drops the socket mid-query ends up here too.
+			Console.Error.WriteLine("connection ended: {0}", e.Message);
 		}
 		finally {
 			if (db != null)

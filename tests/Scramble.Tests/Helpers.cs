@@ -49,6 +49,26 @@ namespace Scramble.Tests
 			return img;
 		}
 
+		public static SCPuzzle LoadPuzzle(int pzid)
+		{
+			SCPuzzle pz = new SCPuzzle();
+			pz.ConnectionProperties = Props();
+			pz.LoadPuzzle(pzid);
+			return pz;
+		}
+
+		public static SCScore Score(string name, int moves, int rows, int cols, DateTime date)
+		{
+			SCScore s = new SCScore();
+			s.name = name;
+			s.picture = "pic";
+			s.moves = moves;
+			s.rows = rows;
+			s.cols = cols;
+			s.date = date;
+			return s;
+		}
+
 		public static int Store(int cols, int rows, string name)
 		{
 			SCImage img = NewImage(cols, rows, name);

@@ -46,14 +46,7 @@ namespace Scramble.Tests
 
 		static SCScore Score(string name, int moves, int rows, int cols, int day)
 		{
-			SCScore s = new SCScore();
-			s.name = name;
-			s.picture = "pic";
-			s.moves = moves;
-			s.rows = rows;
-			s.cols = cols;
-			s.date = new DateTime(2003, 7, day);
-			return s;
+			return Db.Score(name, moves, rows, cols, new DateTime(2003, 7, day));
 		}
 
 		[Fact]

@@ -76,14 +76,6 @@ namespace Scramble.Tests
 			}
 		}
 
-		static SCPuzzle Load(int pzid)
-		{
-			SCPuzzle pz = new SCPuzzle();
-			pz.ConnectionProperties = Db.Props();
-			pz.LoadPuzzle(pzid);
-			return pz;
-		}
-
 		[Fact]
 		public void PuzzleIsPlayedAgainstTheDatabase()
 		{
@@ -96,17 +88,17 @@ namespace Scramble.Tests
 			pz.Move(SCDir.Left);
 			pz.Moves++;
 
-			SCPuzzle back = Load(pzid);
+			SCPuzzle back = Db.LoadPuzzle(pzid);
 			Assert.Equal(1, back.Moves);
 			Assert.Equal(1, back.X);
 			Assert.Equal(1, back.Y);
 			Assert.Equal(pz.Pieces, back.Pieces);
 			Assert.False(back.IsOrdered());
 			back.Move(SCDir.Right);
-			Assert.True(Load(pzid).IsOrdered());
+			Assert.True(Db.LoadPuzzle(pzid).IsOrdered());
 
 			back.Scramble(15);
-			SCPuzzle again = Load(pzid);
+			SCPuzzle again = Db.LoadPuzzle(pzid);
 			Assert.Equal(back.Pieces, again.Pieces);
 			Assert.Equal(back.X, again.X);
 			Assert.Equal(back.Y, again.Y);
@@ -119,14 +111,7 @@ namespace Scramble.Tests
 
 		static SCScore Score(string name, int moves, int rows, int cols)
 		{
-			SCScore s = new SCScore();
-			s.name = name;
-			s.picture = "pic";
-			s.moves = moves;
-			s.rows = rows;
-			s.cols = cols;
-			s.date = new DateTime(2003, 7, 11, 12, 30, 15);
-			return s;
+			return Db.Score(name, moves, rows, cols, new DateTime(2003, 7, 11, 12, 30, 15));
 		}
 
 		static SCHighScores HighScores(int rows, int cols, int num)

@@ -96,14 +96,6 @@ namespace Scramble.Tests
 			return new[] { int.Parse(m.Groups[1].Value), int.Parse(m.Groups[2].Value), int.Parse(m.Groups[3].Value) };
 		}
 
-		static SCPuzzle Load(int pzid)
-		{
-			SCPuzzle pz = new SCPuzzle();
-			pz.ConnectionProperties = Db.Props();
-			pz.LoadPuzzle(pzid);
-			return pz;
-		}
-
 		[Fact]
 		public void DefaultListsEveryPicture()
 		{
@@ -135,7 +127,7 @@ namespace Scramble.Tests
 			Browser b = new Browser();
 			string page = Start(b, Db.Store(3, 2, "start"));
 			int[] blank = Blank(page);
-			Assert.False(Load(blank[0]).IsOrdered());
+			Assert.False(Db.LoadPuzzle(blank[0]).IsOrdered());
 			Assert.Contains("Moves: 0", page);
 			MatchCollection links = Regex.Matches(page, @"dir=\w+""><img src=""PuzzleFrag\.aspx\?pzid=\d+&x=(\d)&y=(\d)");
 			// A slot of a 3x2 grid has 3 neighbours in the middle column, else 2.
@@ -167,7 +159,7 @@ namespace Scramble.Tests
 		{
 			Browser b = new Browser();
 			int[] blank = Blank(Start(b, Db.Store(2, 2, "frags")));
-			SCPuzzle pz = Load(blank[0]);
+			SCPuzzle pz = Db.LoadPuzzle(blank[0]);
 			int x = 1 - blank[1], y = blank[2];
 			SCPuzzleFrag f = pz.Pieces[y, x];
 			Bitmap tile = b.Image(string.Format("PuzzleFrag.aspx?pzid={0}&x={1}&y={2}", blank[0], x, y));
@@ -218,16 +210,8 @@ namespace Scramble.Tests
 		{
 			Connection conn = new Connection(Db.Props());
 			conn.Create();
-			foreach (int moves in new[] { 5, 3, 4 }) {
-				SCScore s = new SCScore();
-				s.name = "top" + moves;
-				s.picture = "pic";
-				s.rows = 9;
-				s.cols = 8;
-				s.moves = moves;
-				s.date = DateTime.Now;
-				s.AddScore(conn);
-			}
+			foreach (int moves in new[] { 5, 3, 4 })
+				Db.Score("top" + moves, moves, 9, 8, DateTime.Now).AddScore(conn);
 			Browser b = new Browser();
 			string page = b.Get("HighScores.aspx");
 			string shown = b.Get("HighScores.aspx", Browser.Form(page, "txtRows", "9", "txtColumns", "8", "txtTop", "2", "btnDisplay", "Display"));
