@@ -350,29 +350,39 @@ class Session
 		}
 	}
 
+	/// <summary>How a column goes over TDS: 'i' INTN 4, 'l' INTN 8, 'n' NUMERICN, 'd' DATETIMN, 's' NVARCHAR.</summary>
+	static char Kind(Type t)
+	{
+		if (t == typeof(int) || t == typeof(short) || t == typeof(sbyte) || t == typeof(byte) || t == typeof(ushort))
+			return 'i';
+		if (t == typeof(long) || t == typeof(uint))
+			return 'l';
+		return t == typeof(ulong) ? 'n' : t == typeof(DateTime) ? 'd' : 's';
+	}
+
 	void ColMetadata(MySqlDataReader rdr)
 	{
 		U8(0x81);
 		U16(rdr.FieldCount);
 		for (int i = 0; i < rdr.FieldCount; i++) {
-			Type t = rdr.GetFieldType(i);
+			char kind = Kind(rdr.GetFieldType(i));
 			U32(0);
 			U16(0x0001);
-			if (t == typeof(int) || t == typeof(short) || t == typeof(sbyte) || t == typeof(byte) || t == typeof(ushort)) {
+			if (kind == 'i') {
 				U8(0x26);
 				U8(4);
 			}
-			else if (t == typeof(long) || t == typeof(uint)) {
+			else if (kind == 'l') {
 				U8(0x26);
 				U8(8);
 			}
-			else if (t == typeof(ulong)) {
+			else if (kind == 'n') {
 				U8(0x6C);
 				U8(0x11);
 				U8(38);
 				U8(0);
 			}
-			else if (t == typeof(DateTime)) {
+			else if (kind == 'd') {
 				U8(0x6F);
 				U8(8);
 			}
@@ -389,20 +399,20 @@ class Session
 	{
 		U8(0xD1);
 		for (int i = 0; i < rdr.FieldCount; i++) {
-			Type t = rdr.GetFieldType(i);
+			char kind = Kind(rdr.GetFieldType(i));
 			bool isnull = rdr.IsDBNull(i);
 			object v = isnull ? null : rdr.GetValue(i);
-			if (t == typeof(int) || t == typeof(short) || t == typeof(sbyte) || t == typeof(byte) || t == typeof(ushort)) {
+			if (kind == 'i') {
 				U8(isnull ? 0 : 4);
 				if (!isnull)
 					U32(Convert.ToInt32(v));
 			}
-			else if (t == typeof(long) || t == typeof(uint)) {
+			else if (kind == 'l') {
 				U8(isnull ? 0 : 8);
 				if (!isnull)
 					U64(Convert.ToInt64(v));
 			}
-			else if (t == typeof(ulong)) {
+			else if (kind == 'n') {
 				U8(isnull ? 0 : 0x11);
 				if (!isnull) {
 					U8(1);
@@ -410,7 +420,7 @@ class Session
 					U64(0);
 				}
 			}
-			else if (t == typeof(DateTime)) {
+			else if (kind == 'd') {
 				U8(isnull ? 0 : 8);
 				if (!isnull) {
 					DateTime d = (DateTime)v;
