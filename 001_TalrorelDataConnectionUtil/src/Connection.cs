@@ -57,9 +57,11 @@ namespace Talrorel.Data.ConnectionUtil
 		/// </summary>
 		public bool Test()
 		{
-			IDbConnection conn;
+			IDbConnection conn, old;
 			
+			old = this.conn;
 			conn = Create();
+			this.conn = old;
 			conn.Open();
 			conn.Close();
 			return true;

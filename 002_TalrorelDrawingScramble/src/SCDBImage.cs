@@ -234,11 +234,12 @@ VALUES(@fname, @date, @x, @y, 0, @dir, @prefix, @suffix, @pic_name, @pic_comment
 				name = (string)rdr["pic_fname"];
 				// The full image is read from the path stored in pic_fname, so the file must still
 				// exist where it was saved.
-				fragfile = new FileStream(name, FileMode.Open);
+				fragfile = new FileStream(name, FileMode.Open, FileAccess.Read, FileShare.Read);
 				img = new SCImage();
 				// The bitmap is copied before the stream is closed, so the returned image keeps no
 				// hold on the file.
-				img.Image = new Bitmap(new Bitmap(fragfile));
+				using (Image orig = new Bitmap(fragfile))
+					img.Image = new Bitmap(orig);
 				fragfile.Close();
 				fragfile = null;
 				img.FileName = name;
@@ -280,8 +281,9 @@ VALUES(@fname, @date, @x, @y, 0, @dir, @prefix, @suffix, @pic_name, @pic_comment
 							string.Format(msg, (int)(rdr["frag_id"]), col, row, x, y));
 					}
 					fragname[row, col] = (string)rdr["frag_fname"];
-					fragfile = new FileStream(fragname[row, col], FileMode.Open);
-					fragimg = new Bitmap(new Bitmap(fragfile));
+					fragfile = new FileStream(fragname[row, col], FileMode.Open, FileAccess.Read, FileShare.Read);
+					using (Image orig = new Bitmap(fragfile))
+						fragimg = new Bitmap(orig);
 					pic[row, col] = fragimg;
 					fragfile.Close();
 					fragfile = null;

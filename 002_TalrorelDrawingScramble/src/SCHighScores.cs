@@ -188,6 +188,7 @@ namespace Talrorel.Drawing.Scramble
 					SCScore s = new SCScore(rdr);
 					ret.Add(s);
 				}
+				rdr.Close();
 			}
 			finally {
 				try {
@@ -196,8 +197,6 @@ namespace Talrorel.Drawing.Scramble
 				catch {
 				}
 			}
-			// The reader is never closed here; it is only released along with the connection
-			// state.
 			return (SCScore[])ret.ToArray(typeof(SCScore));
 		}
 

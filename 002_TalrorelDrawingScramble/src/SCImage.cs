@@ -244,6 +244,7 @@ namespace Talrorel.Drawing.Scramble
 					// Copies the source rectangle bound to the top-left corner of the piece, at
 					// pixel scale.
 					g.DrawImage(img, 0, 0, bound, gunit);
+					g.Dispose();
 					pieces[dy, dx] = piece;
 				}
 			}

@@ -353,11 +353,12 @@ namespace Talrorel.Drawing.Scramble
 				cmd.Parameters.Add(parm);
 				state = conn.StateOpen();
 				string					fname = (string) cmd.ExecuteScalar();
-				file = new FileStream(fname, FileMode.Open);
+				file = new FileStream(fname, FileMode.Open, FileAccess.Read, FileShare.Read);
 				img2 = new Bitmap(file);
 				// Copying into a second bitmap detaches the image from the stream, which is closed
 				// right after; a bitmap built straight from a stream needs that stream kept open.
 				img = new Bitmap(img2);
+				img2.Dispose();
 				file.Close();
 				file = null;
 			}

@@ -244,6 +244,7 @@ namespace ScrambleWebApp
 
 				this.sc.UpdateScore( score );
 				this.Session[ "sc_name" ] = score.name;
+				this.Session.Remove( "sc_moves" );
 				
 				/* Reload the scores, redisplay the high scores table */
 				this.GatherScores();

@@ -183,7 +183,7 @@ namespace ScrambleWebApp
 			}
 			catch( Exception ex )
 			{
-				this.lblError.Text = "Error: " + ex.Message + "<br />\n" +
+				this.lblError.Text = "Error: " + HttpUtility.HtmlEncode( ex.Message ) + "<br />\n" +
 					ex.StackTrace.Replace( "\n", "<br />\n" );
 			}
 		}

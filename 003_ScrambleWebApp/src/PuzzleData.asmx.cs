@@ -66,7 +66,8 @@ namespace ScrambleWebApp
 
 			mstream = new MemoryStream();
 			thumbnail.Save( mstream, ImageFormat.Jpeg );
-			result = mstream.GetBuffer();
+			thumbnail.Dispose();
+			result = mstream.ToArray();
 			mstream.Close();
 
 			return ( result );
@@ -85,7 +86,7 @@ namespace ScrambleWebApp
 
 			mstream = new MemoryStream();
 			dbimg.Image.Pieces[ y, x ].Save( mstream, ImageFormat.Jpeg );
-			result = mstream.GetBuffer();
+			result = mstream.ToArray();
 			mstream.Close();
 
 			return ( result );

@@ -50,7 +50,7 @@ namespace ScrambleWebApp
 				}
 				mStream = new MemoryStream();
 				img.Save( mStream, ImageFormat.Jpeg );
-				this.Response.BinaryWrite( mStream.GetBuffer() );
+				this.Response.BinaryWrite( mStream.ToArray() );
 				mStream.Close();
 				mStream = null;
 			}

@@ -46,16 +46,18 @@ namespace ScrambleWebApp
 				if ( id.id == -1 )
 					throw new ApplicationException( "No image found with id " + pic_id );
 
-				fs = new FileStream( id.filename, FileMode.Open );
+				fs = new FileStream( id.filename, FileMode.Open, FileAccess.Read, FileShare.Read );
 				img = new Bitmap( fs );
+
+				thumbnail = new Bitmap( img, new Size( 100, 100 ) );
+				img.Dispose();
 				fs.Close();
 				fs = null;
 
-				thumbnail = new Bitmap( img, new Size( 100, 100 ) );
-
 				mStream = new MemoryStream();
 				thumbnail.Save( mStream, ImageFormat.Jpeg );
-				this.Response.BinaryWrite( mStream.GetBuffer() );
+				thumbnail.Dispose();
+				this.Response.BinaryWrite( mStream.ToArray() );
 			}
 			catch( Exception ex )
 			{

@@ -37,7 +37,9 @@ namespace Scramble.Tests
 
 			SCDBImage back = new SCDBImage();
 			back.ConnectionProperties = Db.Props();
-			back.LoadImage(id);
+			// Another reader of the picture's file doesn't stop the load.
+			using (new FileStream(img.FileName, FileMode.Open, FileAccess.Read, FileShare.Read))
+				back.LoadImage(id);
 			Assert.Equal(3u, back.Image.Columns);
 			Assert.Equal(2u, back.Image.Rows);
 			Assert.Equal(img.Names, back.Image.Names);
@@ -103,7 +105,9 @@ namespace Scramble.Tests
 			Assert.Equal(back.X, again.X);
 			Assert.Equal(back.Y, again.Y);
 			foreach (SCPuzzleFrag f in again.Pieces) {
-				Bitmap shown = (Bitmap)again.LoadFragmentImage(pzid, (uint)f.x, (uint)f.y);
+				Bitmap shown;
+				using (new FileStream(again.Image.Image.Names[f.imy, f.imx], FileMode.Open, FileAccess.Read, FileShare.Read))
+					shown = (Bitmap)again.LoadFragmentImage(pzid, (uint)f.x, (uint)f.y);
 				Bitmap tile = (Bitmap)again.Image.Image.Pieces[f.imy, f.imx];
 				Assert.Equal(tile.GetPixel(10, 10), shown.GetPixel(10, 10));
 			}

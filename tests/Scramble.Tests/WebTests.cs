@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Talrorel.Data.ConnectionUtil;
 using Talrorel.Drawing.Scramble;
 using Xunit;
@@ -115,8 +116,12 @@ namespace Scramble.Tests
 		public void ThumbnailIsA100PixelJpeg()
 		{
 			Browser b = new Browser();
-			Bitmap thumb = b.Image("ShowThumbnail.aspx?pic_id=" + Db.Store(3, 2, "thumb"));
+			int id = Db.Store(3, 2, "thumb");
+			Bitmap thumb = b.Image("ShowThumbnail.aspx?pic_id=" + id);
 			Assert.Equal(new Size(100, 100), thumb.Size);
+			// Visitors who ask for the same thumbnail at once all get it.
+			ServicePointManager.DefaultConnectionLimit = 20;
+			Parallel.For(0, 20, i => Assert.Equal(new Size(100, 100), new Browser().Image("ShowThumbnail.aspx?pic_id=" + id).Size));
 			Assert.Contains("No picture ID provided", b.Get("ShowThumbnail.aspx"));
 			Assert.Contains("No image found with id -5", b.Get("ShowThumbnail.aspx?pic_id=-5"));
 		}
@@ -150,6 +155,7 @@ namespace Scramble.Tests
 			Assert.Equal(link.Groups[2].Value + link.Groups[3].Value, Blank(page)[1] + "" + Blank(page)[2]);
 			string edge = Blank(page)[2] == 0 ? "Up" : "Down";
 			Assert.Contains("Cannot move " + edge, b.Get(move + edge));
+			Assert.Contains("Requested value &#39;Up&lt;2&#39;", b.Get(move + "Up%3C2"));
 			string other = "Puzzle.aspx?move=1&dir=Left&pzid=" + (blank[0] + 1000);
 			Assert.Contains("Unknown puzzle id: " + (blank[0] + 1000), b.Get(other));
 		}
@@ -196,8 +202,11 @@ namespace Scramble.Tests
 			Assert.Contains("Congratulations", page);
 			page = b.Get("HighScores.aspx", Browser.Form(page, "txtName", "", "btnAdd", "Add"));
 			Assert.Contains("No name specified", page);
-			page = b.Get("HighScores.aspx", Browser.Form(page, "txtName", "Solver", "btnAdd", "Add"));
+			string add = Browser.Form(page, "txtName", "Solver", "btnAdd", "Add");
+			page = b.Get("HighScores.aspx", add);
 			Assert.Contains("<td>Solver</td>", page);
+			// Sending the same form again, as a reload does, stores nothing more.
+			Assert.Single(Regex.Matches(b.Get("HighScores.aspx", add), "<td>Solver</td>"));
 			Assert.DoesNotContain("Congratulations", page);
 			Assert.DoesNotContain("Congratulations", b.Get("HighScores.aspx"));
 			// The next solved puzzle is congratulated again.
