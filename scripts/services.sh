@@ -36,7 +36,7 @@ db_setup() {
 		GRANT ALL ON \`$1\`.* TO '$2'@'localhost';
 		GRANT ALL ON \`$1\`.* TO '$2'@'127.0.0.1';"
 	if [ -z "$(mariadb -N "$1" -e "SHOW TABLES LIKE 'scpics'")" ]; then
-		mariadb "$1" < "$ROOT/002_TalrorelDrawingScramble/sql/scramble.sql"
+		mariadb "$1" < "$ROOT/Talrorel.Drawing.Scramble/sql/scramble.sql"
 	fi
 }
 
@@ -52,7 +52,7 @@ standin_start() {
 web_start() {
 	mkdir -p "$RUN/nginx"
 	sed -e "s|@APP@|$1|g" -e "s|@PORT@|$2|g" -e "s|@FASTCGI_PORT@|$3|g" -e "s|@RUN@|$RUN|g" \
-		"$ROOT/003_ScrambleWebApp/nginx.conf" > "$RUN/nginx.conf"
+		"$ROOT/ScrambleWebApp/nginx.conf" > "$RUN/nginx.conf"
 	fastcgi-mono-server4 /applications=/:"$1" /socket=tcp:127.0.0.1:"$3" > "$RUN/fastcgi.log" 2>&1 &
 	echo $! > "$RUN/fastcgi.pid"
 	nginx -c "$RUN/nginx.conf" &

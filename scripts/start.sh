@@ -7,10 +7,10 @@ set -euo pipefail
 . "$ROOT/scripts/scramble.conf"
 cd "$ROOT"
 dotnet build Scramble.sln
-CONFIG=$ROOT/003_ScrambleWebApp/Web.config
+CONFIG=$ROOT/ScrambleWebApp/Web.config
 db_setup "$(setting conn_database "$CONFIG")" "$(setting conn_username "$CONFIG")" "$(setting conn_password "$CONFIG")"
 trap stop_all EXIT
 standin_start "$(setting conn_server "$CONFIG" | sed 's/.*,//')"
-web_start "$ROOT/003_ScrambleWebApp" "$WEB_PORT" "$FASTCGI_PORT"
+web_start "$ROOT/ScrambleWebApp" "$WEB_PORT" "$FASTCGI_PORT"
 echo "Scramble is running at http://127.0.0.1:$WEB_PORT/ (Ctrl-C stops it)"
 wait

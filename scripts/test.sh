@@ -7,7 +7,7 @@ RUN=/tmp/scramble-test
 . "$(dirname "$0")/services.sh"
 cd "$ROOT"
 dotnet build Scramble.sln
-CONFIG=003_ScrambleWebApp/Web.config
+CONFIG=ScrambleWebApp/Web.config
 USER_NAME=$(setting conn_username $CONFIG)
 PASSWORD=$(setting conn_password $CONFIG)
 export SCRAMBLE_SERVER=127.0.0.1,14331 SCRAMBLE_DATABASE=scramble_test SCRAMBLE_USERNAME="$USER_NAME" \
@@ -17,7 +17,7 @@ rm -rf "$RUN"
 mkdir -p "$RUN/app"
 db_setup scramble_test "$USER_NAME" "$PASSWORD" fresh
 standin_start 14331
-cp -r 003_ScrambleWebApp/*.aspx 003_ScrambleWebApp/*.asmx 003_ScrambleWebApp/Global.asax 003_ScrambleWebApp/bin "$RUN/app"
+cp -r ScrambleWebApp/*.aspx ScrambleWebApp/*.asmx ScrambleWebApp/Global.asax ScrambleWebApp/bin "$RUN/app"
 sed -e "s/\"conn_server\" value=\"[^\"]*\"/\"conn_server\" value=\"$SCRAMBLE_SERVER\"/" \
 	-e "s/\"conn_database\" value=\"[^\"]*\"/\"conn_database\" value=\"$SCRAMBLE_DATABASE\"/" $CONFIG > "$RUN/app/Web.config"
 web_start "$RUN/app" 18080 19000
