@@ -33,7 +33,6 @@ namespace Talrorel.Data.ConnectionUtil
 		
 		public IDbConnection Create()
 		{
-			string str;
 			StringBuilder builder;
 			
 			builder = new StringBuilder();
@@ -41,8 +40,7 @@ namespace Talrorel.Data.ConnectionUtil
 				"User ID={2}; Password={3}",
 				prop.Server, prop.Database,
 				prop.Username, prop.Password);
-			str = builder.ToString();
-			conn = new SqlConnection(str);
+			conn = new SqlConnection(builder.ToString());
 			return conn;
 		}
 		
@@ -113,7 +111,7 @@ namespace Talrorel.Data.ConnectionUtil
 			cstate = conn.State;
 			// Equal "is closed" flags mean the connection already has the wanted open or closed
 			// state, so nothing changes. The state before any change is always returned.
-			if (cstate == ConnectionState.Closed ==
+			if ((cstate == ConnectionState.Closed) ==
 			    (state == ConnectionState.Closed))
 				return cstate;
 			if (state == ConnectionState.Closed)

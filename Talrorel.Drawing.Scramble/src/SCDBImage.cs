@@ -212,7 +212,6 @@ VALUES(@fname, @date, @x, @y, 0, @dir, @prefix, @suffix, @pic_name, @pic_comment
 			SCImage img;
 			uint x, y, col, row;
 			Image[,] pic;
-			Image fragimg;
 			string[,] fragname;
 			string name;
 			Stream fragfile;
@@ -283,8 +282,7 @@ VALUES(@fname, @date, @x, @y, 0, @dir, @prefix, @suffix, @pic_name, @pic_comment
 					fragname[row, col] = (string)rdr["frag_fname"];
 					fragfile = new FileStream(fragname[row, col], FileMode.Open, FileAccess.Read, FileShare.Read);
 					using (Image orig = new Bitmap(fragfile))
-						fragimg = new Bitmap(orig);
-					pic[row, col] = fragimg;
+						pic[row, col] = new Bitmap(orig);
 					fragfile.Close();
 					fragfile = null;
 				} while (rdr.Read());

@@ -218,8 +218,8 @@ namespace Talrorel.Drawing.Scramble
 			int dx, dy;
 			// Each piece size is rounded down, so the last row and column take the leftover
 			// pixels; a 100 pixel width cut in 3 gives 33, 33 and 34.
-			int pgwidth = (int)((float)pwidth / (float)x);
-			int pgheight = (int)((float)pheight / (float)y);
+			int pgwidth = (int)(pwidth / x);
+			int pgheight = (int)(pheight / y);
         
 			// Cut starts fresh and does not touch fragnames, so names from an earlier cut may no
 			// longer match.
@@ -228,13 +228,13 @@ namespace Talrorel.Drawing.Scramble
 
 			for (dy = 0; dy < y; dy++) {
 				bound.Y = dy * pgheight;
-				if ((uint)dy < y - 1)
+				if (dy < y - 1)
 					bound.Height = pgheight;
 				else
 					bound.Height = pheight - pgheight * (y - 1);
 				for (dx = 0; dx < x; dx++) {
 					bound.X = dx * pgwidth;
-					if ((uint)dx < x - 1)
+					if (dx < x - 1)
 						bound.Width = pgwidth;
 					else
 						bound.Width = pwidth - pgwidth * (x - 1);

@@ -109,7 +109,7 @@ namespace Talrorel.Drawing.Scramble
 			if (disabledb)
 				throw new ApplicationException("For operation without a database, use BuildPuzzle()");
 			id = -1;
-			ConnectionState			state = 0;
+			ConnectionState			state = ConnectionState.Closed;
 			int						x, y;
 			IDbCommand				cmd;
 			try
@@ -204,7 +204,7 @@ namespace Talrorel.Drawing.Scramble
 		{
 			if (disabledb)
 				throw new ApplicationException("For operation without a database, use BuildPuzzle()");
-			ConnectionState			state = 0;
+			ConnectionState			state = ConnectionState.Closed;
 			IDbCommand				cmd;
 			IDbDataParameter		parm;
 			IDataReader				rdr = null;
@@ -221,7 +221,7 @@ namespace Talrorel.Drawing.Scramble
 				rdr = cmd.ExecuteReader();
 				if (rdr == null || rdr.Read() == false)
 					throw new ApplicationException("No puzzle with id " + pzid.ToString() + " found in the database");
-				int					img = (int) rdr["pz_pic"];
+				int					imgid = (int) rdr["pz_pic"];
 				moves = (int) rdr["pz_moves"];
 				curx = (int) rdr["pz_curx"];
 				cury = (int) rdr["pz_cury"];
@@ -229,7 +229,7 @@ namespace Talrorel.Drawing.Scramble
 				rdr = null;
 				SCDBImage			dbimg = new SCDBImage();
 				dbimg.ConnectionProperties = prop;
-				dbimg.LoadImage(img);
+				dbimg.LoadImage(imgid);
 				SCPuzzleFrag[,]		pcs = new SCPuzzleFrag[dbimg.Image.Rows,dbimg.Image.Columns];
 				SCPuzzleFrag		pc;
 				cmd = conn.CreateCommand();
@@ -317,7 +317,7 @@ namespace Talrorel.Drawing.Scramble
 		{
 			if (disabledb)
 				throw new ApplicationException("For operation without a database, use BuildPuzzle()");
-			ConnectionState			state = 0;
+			ConnectionState			state = ConnectionState.Closed;
 			IDbCommand				cmd;
 			IDbDataParameter		parm;
 			FileStream				file = null;
@@ -389,7 +389,7 @@ namespace Talrorel.Drawing.Scramble
 		/// </summary>
 		public void SwitchFragmentsDB(int x1, int y1, int x2, int y2)
 		{
-			ConnectionState			state = 0;
+			ConnectionState			state = ConnectionState.Closed;
 			try
 			{
 				IDbCommand				cmd;
@@ -628,7 +628,7 @@ namespace Talrorel.Drawing.Scramble
 		{
 			if (disabledb)
 				return;
-			ConnectionState			state = 0;
+			ConnectionState			state = ConnectionState.Closed;
 			try
 			{
 				IDbCommand				cmd;
@@ -653,7 +653,7 @@ namespace Talrorel.Drawing.Scramble
 		{
 			if (disabledb)
 				return;
-			ConnectionState			state = 0;
+			ConnectionState			state = ConnectionState.Closed;
 			try
 			{
 				IDbCommand				cmd;

@@ -64,7 +64,7 @@ namespace Talrorel.Drawing.Scramble
 		/// </summary>
 		public void AddScore(Connection conn)
 		{
-			ConnectionState			state = 0;
+			ConnectionState			state = ConnectionState.Closed;
 			try
 			{
 				IDbCommand				cmd;
@@ -119,7 +119,7 @@ namespace Talrorel.Drawing.Scramble
 		
 		public void DeleteScore(Connection conn)
 		{
-			ConnectionState			state = 0;
+			ConnectionState			state = ConnectionState.Closed;
 			try
 			{
 				IDbCommand				cmd;
