@@ -70,23 +70,23 @@ namespace ScrambleWebApp
 			table = new HtmlTable();
 			count = 0;
 			row   = null;
-			foreach( SCImageData id in this.imgdata )
+			foreach( SCImageData data in this.imgdata )
 			{
 				if ( count == 0 )
 					row = new HtmlTableRow();
 
 				cell = new HtmlTableCell();
 				img  = new HtmlImage();
-				img.Src = "ShowThumbnail.aspx?pic_id=" + id.id;
-				img.Alt = "Picture: " + id.name;
+				img.Src = "ShowThumbnail.aspx?pic_id=" + data.id;
+				img.Alt = "Picture: " + data.name;
 				anchor = new HtmlAnchor();
-				anchor.Attributes.Add( "href", "?pic_id=" + id.id );
+				anchor.Attributes.Add( "href", "?pic_id=" + data.id );
 				anchor.Controls.Add( img );
 				cell.Controls.Add( anchor );
 
 				lit = new Literal();
 				lit.Text = string.Format( "<p>{0} ({1}x{2})</p>",
-					id.name, id.cols, id.rows );
+					data.name, data.cols, data.rows );
 				cell.Controls.Add( lit );
 				row.Cells.Add( cell );
 

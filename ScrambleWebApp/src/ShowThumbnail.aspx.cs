@@ -26,7 +26,7 @@ namespace ScrambleWebApp
 		{
 			int						pic_id;
 			SCDatabase				db;
-			SCImageData				id;
+			SCImageData				data;
 			System.Drawing.Image	img;
 			System.Drawing.Image	thumbnail;
 			FileStream				fs = null;
@@ -42,11 +42,11 @@ namespace ScrambleWebApp
 				pic_id = int.Parse( this.Request.Params[ "pic_id" ] );
 				db = new SCDatabase();
 				db.ConnectionProperties = this.prop;
-				id = db.ListImage( pic_id );
-				if ( id.id == -1 )
+				data = db.ListImage( pic_id );
+				if ( data.id == -1 )
 					throw new ApplicationException( "No image found with id " + pic_id );
 
-				fs = new FileStream( id.filename, FileMode.Open, FileAccess.Read, FileShare.Read );
+				fs = new FileStream( data.filename, FileMode.Open, FileAccess.Read, FileShare.Read );
 				img = new Bitmap( fs );
 
 				thumbnail = new Bitmap( img, new Size( 100, 100 ) );
